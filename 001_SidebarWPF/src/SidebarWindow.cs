@@ -276,8 +276,9 @@ namespace SidebarWPF
             btnSettings = new Button { Content = "S", Width = 30, Height = 30, Margin = new Thickness(0, 0, 5, 0), Background = System.Windows.Media.Brushes.DarkGray, Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0)};
             btnClose = new Button { Content = "X", Width = 30, Height = 30, Background = System.Windows.Media.Brushes.DarkRed, Foreground = System.Windows.Media.Brushes.White, BorderThickness = new Thickness(0)};
             btnSettings.Click += (s,e) => ShowSettings();
-            // Environment.Exit ends the process immediately after Shutdown has been requested.
-            btnClose.Click += (s, e) => { System.Windows.Application.Current.Shutdown(); Environment.Exit(0); };
+            // Close runs OnClosing first, so the app bar and the hardware monitor are released
+            // before Environment.Exit ends the process right after Shutdown has been requested.
+            btnClose.Click += (s, e) => { Close(); System.Windows.Application.Current.Shutdown(); Environment.Exit(0); };
             topControls.Children.Add(btnSettings);
             topControls.Children.Add(btnClose);
             Grid.SetRow(topControls, 0);
@@ -1091,9 +1092,9 @@ namespace SidebarWPF
                 var btn = new Button { Content = "Speichern (Neustart erforderlich)", Height = 30, Background = System.Windows.Media.Brushes.DarkGreen, Foreground = System.Windows.Media.Brushes.White, Margin = new Thickness(0,10,0,0) };
                 btn.Click += (s, e) => {
                     // TryParse writes 0 when the text does not parse, so "abc" as a monitor index
-                    // selects monitor 0.
+                    // selects monitor 0; a width that does not parse keeps the current width.
                     int.TryParse(txtMonitor.Text, out currentMonitorIndex);
-                    int.TryParse(txtWidth.Text, out sidebarWidth);
+                    if (int.TryParse(txtWidth.Text, out int newWidth)) sidebarWidth = newWidth;
                     streamUrl = txtUrl.Text;
                     
                     for(int i=0;i<18;i++) { shortcuts[i] = txtShortcuts[i].Text; }
@@ -1356,9 +1357,10 @@ namespace SidebarWPF
                     int schemeIndex = u_str.IndexOf("://");
                     if (eqIndex >= 0 && (schemeIndex < 0 || eqIndex < schemeIndex)) u_str = u_str.Substring(eqIndex + 1);
 
-                    // A value that does not parse sets the field to 0.
+                    // A monitor index that does not parse sets the field to 0; a width that does
+                    // not parse keeps the default.
                     int.TryParse(m_str, out currentMonitorIndex);
-                    int.TryParse(w_str, out sidebarWidth);
+                    if (int.TryParse(w_str, out int loadedWidth)) sidebarWidth = loadedWidth;
                     streamUrl = u_str;
                     // Shortcut slots beyond the end of the file become empty strings; image
                     // entries beyond it keep their current values.
