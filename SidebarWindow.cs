@@ -872,17 +872,17 @@ namespace SidebarWPF
                         
                         // Unlike RegisterAppBar, the width here is scaled to physical pixels: at
                         // 144 DPI the scale is 1.5 and a width of 300 becomes 450.
-                        double scaleGrid = 1.0;
+                        double dpiScale = 1.0;
                         try
                         {
                             // The call sits in a try, so a failing DPI lookup keeps the scale at
                             // 1.0.
                             uint dpi = GetDpiForWindow(hwnd);
-                            if (dpi > 0) scaleGrid = dpi / 96.0;
+                            if (dpi > 0) dpiScale = dpi / 96.0;
                         }
                         catch { }
 
-                        int physicalSidebarWidth = (int)(sidebarWidth * scaleGrid);
+                        int physicalSidebarWidth = (int)(sidebarWidth * dpiScale);
 
                         APPBARDATA abd = new APPBARDATA();
                         abd.cbSize = Marshal.SizeOf(typeof(APPBARDATA));
@@ -975,13 +975,13 @@ namespace SidebarWPF
                             // After automatic redirects, ResponseUri is the final address, which
                             // is also checked below for a .m3u ending.
                             actualUrl = res.ResponseUri.ToString();
-                            string ct = res.ContentType.ToLower();
+                            string contentType = res.ContentType.ToLower();
                             // Text, mpegurl content types or a .m3u URL are treated as playlists;
                             // any other response is played from the resolved URL as is.
-                            if (ct.Contains("text") || ct.Contains("mpegurl") || actualUrl.EndsWith(".m3u")) {
+                            if (contentType.Contains("text") || contentType.Contains("mpegurl") || actualUrl.EndsWith(".m3u")) {
                                 using (var sr = new System.IO.StreamReader(res.GetResponseStream())) {
-                                    string sp = sr.ReadToEnd();
-                                    string[] lines = sp.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string playlist = sr.ReadToEnd();
+                                    string[] lines = playlist.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                                     foreach(var line in lines) {
                                         if (!line.StartsWith("#") && line.StartsWith("http")) {
                                             actualUrl = line.Trim();
@@ -1194,8 +1194,8 @@ namespace SidebarWPF
                     using (var accessor = mmf.CreateViewAccessor()) {
                         // Reads a float at a fixed offset of the mapping and accepts it only
                         // between 0 and 150 degrees; other values fall through to WMI.
-                        float ct = accessor.ReadSingle(28);
-                        if (ct > 0 && ct < 150) return ct;
+                        float coreTemp = accessor.ReadSingle(28);
+                        if (coreTemp > 0 && coreTemp < 150) return coreTemp;
                     }
                 }
             } catch {}
@@ -1350,18 +1350,18 @@ namespace SidebarWPF
                 string[] lines = System.IO.File.ReadAllLines(configPath);
                 if(lines.Length >= 3) {
                     // Accepts either a bare value or "key=value": "monitor=1" yields "1".
-                    string m_str = lines[0].Contains("=") ? lines[0].Split('=')[1] : lines[0];
-                    string w_str = lines[1].Contains("=") ? lines[1].Split('=')[1] : lines[1];
-                    string u_str = lines[2];
-                    int eqIndex = u_str.IndexOf('=');
-                    int schemeIndex = u_str.IndexOf("://");
-                    if (eqIndex >= 0 && (schemeIndex < 0 || eqIndex < schemeIndex)) u_str = u_str.Substring(eqIndex + 1);
+                    string monitorText = lines[0].Contains("=") ? lines[0].Split('=')[1] : lines[0];
+                    string widthText = lines[1].Contains("=") ? lines[1].Split('=')[1] : lines[1];
+                    string urlText = lines[2];
+                    int eqIndex = urlText.IndexOf('=');
+                    int schemeIndex = urlText.IndexOf("://");
+                    if (eqIndex >= 0 && (schemeIndex < 0 || eqIndex < schemeIndex)) urlText = urlText.Substring(eqIndex + 1);
 
                     // A monitor index that does not parse sets the field to 0; a width that does
                     // not parse keeps the default.
-                    int.TryParse(m_str, out currentMonitorIndex);
-                    if (int.TryParse(w_str, out int loadedWidth)) sidebarWidth = loadedWidth;
-                    streamUrl = u_str;
+                    int.TryParse(monitorText, out currentMonitorIndex);
+                    if (int.TryParse(widthText, out int loadedWidth)) sidebarWidth = loadedWidth;
+                    streamUrl = urlText;
                     // Shortcut slots beyond the end of the file become empty strings; image
                     // entries beyond it keep their current values.
                     for(int i=0;i<18;i++) {
