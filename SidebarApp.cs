@@ -48,7 +48,7 @@ namespace SidebarWPF
                 File.AppendAllText("debug_main.log", "Running app...\n");
                 File.AppendAllText("debug_main.log", "Instantiating SidebarWindow...\n");
                 var window = new SidebarWindow();
-               File.AppendAllText("debug_main.log", "Calling app.Run...\n");
+                File.AppendAllText("debug_main.log", "Calling app.Run...\n");
                 app.Run(window);
                 File.AppendAllText("debug_main.log", "Run finished\n");
             }
